@@ -60,7 +60,7 @@ internal static class GuideTargets
             .How("Find the Bandit hiding in the Desert, talk to him, then beat him in the fight.",
                 "ابحث عن اللص المختبئ في الصحراء، تفاعل معه ثم اهزمه في القتال."),
 
-        ["a_bananarang"] = new GuideRule(EMap.Bathroom, TargetKind.Bananarang)
+        ["a_bananarang"] = new GuideRule(EMap.NONE, TargetKind.Bananarang)
             .How("A banana is hidden somewhere on the map. Find it and pick it up.",
                 "توجد موزة مخفية في مكان ما على الخريطة. ابحث عنها والتقطها."),
         ["a_santaHat"] = new GuideRule(EMap.Forest, TargetKind.Gift)
@@ -101,15 +101,15 @@ internal static class GuideTargets
                 "بشخصية روبرتو في المقبرة، اكسر كل يقطينة على الخريطة."),
 
         // ---- Charge Shrines ----
-        ["a_suckyMagnet"] = new GuideRule(EMap.Bathroom, TargetKind.ChargeShrine),
-        ["a_chaosTome"] = new GuideRule(EMap.Bathroom, TargetKind.ChargeShrine),
+        ["a_suckyMagnet"] = new GuideRule(EMap.NONE, TargetKind.ChargeShrine),
+        ["a_chaosTome"] = new GuideRule(EMap.NONE, TargetKind.ChargeShrine),
         ["a_tornado"] = new GuideRule(EMap.Desert, TargetKind.ChargeShrine)
             .How("On the Desert, wait for a sandstorm, then charge a charge shrine while it lasts.",
                 "في الصحراء، انتظر العاصفة الرملية ثم اشحن مزار شحن أثناءها."),
-        ["a_attractionTome"] = new GuideRule(EMap.Bathroom, TargetKind.MagnetShrine),
+        ["a_attractionTome"] = new GuideRule(EMap.NONE, TargetKind.MagnetShrine),
 
         // ---- Boss-curse quests ----
-        ["a_speedBoi"] = new GuideRule(EMap.Bathroom, TargetKind.CursedShrine, TargetKind.Boss)
+        ["a_speedBoi"] = new GuideRule(EMap.NONE, TargetKind.CursedShrine, TargetKind.Boss)
             .How("Use at least 2 boss curse shrines, then finish the stage.",
                 "استخدم مزاري لعنة الزعيم على الأقل، ثم أكمل المرحلة."),
         ["a_hatHeadset"] = new GuideRule(EMap.Desert, TargetKind.CursedShrine, TargetKind.Boss)
@@ -117,26 +117,26 @@ internal static class GuideTargets
                 "بشخصية النينجا في المرحلة 1 من الصحراء، استخدم مزاري لعنة الزعيم على الأقل، ثم أكمل المرحلة."),
 
         // ---- Microwave quests ----
-        ["a_hatMicrowave"] = new GuideRule(EMap.Bathroom, TargetKind.Microwave)
+        ["a_hatMicrowave"] = new GuideRule(EMap.NONE, TargetKind.Microwave)
             .How("Keep using microwaves until they blow up.",
                 "استمر في استخدام أجهزة الميكروويف حتى تنفجر."),
-        ["a_noelle"] = new GuideRule(EMap.Bathroom, TargetKind.Microwave)
+        ["a_noelle"] = new GuideRule(EMap.NONE, TargetKind.Microwave)
             .How("Put an Ice Crystal in a microwave to copy it, 3 times in a row.",
                 "ضع بلورة الجليد في الميكروويف لنسخها 3 مرات متتالية."),
-        ["a_poisonGloves"] = new GuideRule(EMap.Bathroom, TargetKind.Microwave)
+        ["a_poisonGloves"] = new GuideRule(EMap.NONE, TargetKind.Microwave)
             .How("Put a Moldy Cheese in a microwave to copy it, 3 times in a row.",
                 "ضع الجبنة المتعفنة في الميكروويف لنسخها 3 مرات متتالية."),
 
         // ---- Shady Man ----
-        ["a_hatShadyBlack"] = new GuideRule(EMap.Bathroom, TargetKind.ShadyCommon),
-        ["a_hatShadyBlue"] = new GuideRule(EMap.Bathroom, TargetKind.ShadyRare),
-        ["a_hatShadyPink"] = new GuideRule(EMap.Bathroom, TargetKind.ShadyEpic),
-        ["a_hatShadyGold"] = new GuideRule(EMap.Bathroom, TargetKind.ShadyLegendary),
+        ["a_hatShadyBlack"] = new GuideRule(EMap.NONE, TargetKind.ShadyCommon),
+        ["a_hatShadyBlue"] = new GuideRule(EMap.NONE, TargetKind.ShadyRare),
+        ["a_hatShadyPink"] = new GuideRule(EMap.NONE, TargetKind.ShadyEpic),
+        ["a_hatShadyGold"] = new GuideRule(EMap.NONE, TargetKind.ShadyLegendary),
 
         // ---- Containers ----
-        ["a_key"] = new GuideRule(EMap.Bathroom, TargetKind.Chest),
-        ["a_goldenSneakers"] = new GuideRule(EMap.Bathroom, TargetKind.Pot),
-        ["a_xpTome"] = new GuideRule(EMap.Bathroom, TargetKind.Pot),
+        ["a_key"] = new GuideRule(EMap.NONE, TargetKind.Chest),
+        ["a_goldenSneakers"] = new GuideRule(EMap.NONE, TargetKind.Pot),
+        ["a_xpTome"] = new GuideRule(EMap.NONE, TargetKind.Pot),
         ["a_katana"] = new GuideRule(EMap.Desert, TargetKind.Tumbleweed)
             .How("On Desert stage 1, break rolling tumbleweeds. Each has a small chance to drop it.",
                 "في المرحلة 1 من الصحراء، اكسر الشجيرات المتدحرجة. لكل واحدة فرصة صغيرة لإسقاطه."),
@@ -148,12 +148,12 @@ internal static class GuideTargets
         ["a_poisonFlask"] = new GuideRule(EMap.Desert, TargetKind.Scorpion)
             .How("The Scorpion miniboss spawns on the Desert. Kill it 3 times (across runs).",
                 "يظهر الزعيم المصغر العقربوسي في الصحراء. اقتله 3 مرات (عبر عدة جولات)."),
-        ["a_tacticalGlasses"] = new GuideRule(EMap.Bathroom, TargetKind.Miniboss),
-        ["a_hatSheriff"] = new GuideRule(EMap.Bathroom, TargetKind.Miniboss, TargetKind.Boss),
+        ["a_tacticalGlasses"] = new GuideRule(EMap.NONE, TargetKind.Miniboss),
+        ["a_hatSheriff"] = new GuideRule(EMap.NONE, TargetKind.Miniboss, TargetKind.Boss),
 
         // ---- Counted kills ----
-        ["a_calcium"] = new GuideRule(EMap.Bathroom, TargetKind.Skeletons),
-        ["a_ogre"] = new GuideRule(EMap.Bathroom, TargetKind.Goblins),
+        ["a_calcium"] = new GuideRule(EMap.NONE, TargetKind.Skeletons),
+        ["a_ogre"] = new GuideRule(EMap.NONE, TargetKind.Goblins),
         ["a_dragonsBreath"] = new GuideRule(EMap.Desert, TargetKind.Spectres),
         ["a_cactus"] = new GuideRule(EMap.Desert, TargetKind.Cactus),
 
@@ -180,15 +180,15 @@ internal static class GuideTargets
         ["a_skin_megachadKevin"] = new GuideRule(EMap.Forest, TargetKind.Boss),
 
         ["a_hatMedieval"] = new GuideRule(EMap.Forest, TargetKind.Boss),
-        ["a_hatCheese"] = new GuideRule(EMap.Bathroom, TargetKind.Boss),
-        ["a_energyCore"] = new GuideRule(EMap.Bathroom, TargetKind.Boss),
+        ["a_hatCheese"] = new GuideRule(EMap.NONE, TargetKind.Boss),
+        ["a_energyCore"] = new GuideRule(EMap.NONE, TargetKind.Boss),
 
-        ["a_bossBuster"] = new GuideRule(EMap.Bathroom, TargetKind.Boss),
-        ["a_cursedTome"] = new GuideRule(EMap.Bathroom, TargetKind.Boss),
-        ["a_heroSword"] = new GuideRule(EMap.Bathroom, TargetKind.Boss),
-        ["a_holyBook"] = new GuideRule(EMap.Bathroom, TargetKind.Boss),
-        ["a_gamerGoggles"] = new GuideRule(EMap.Bathroom, TargetKind.Boss),
-        ["a_quinsMask"] = new GuideRule(EMap.Bathroom, TargetKind.Boss),
+        ["a_bossBuster"] = new GuideRule(EMap.NONE, TargetKind.Boss),
+        ["a_cursedTome"] = new GuideRule(EMap.NONE, TargetKind.Boss),
+        ["a_heroSword"] = new GuideRule(EMap.NONE, TargetKind.Boss),
+        ["a_holyBook"] = new GuideRule(EMap.NONE, TargetKind.Boss),
+        ["a_gamerGoggles"] = new GuideRule(EMap.NONE, TargetKind.Boss),
+        ["a_quinsMask"] = new GuideRule(EMap.NONE, TargetKind.Boss),
     };
 
     /// <summary>Guide rule for a quest: an exact entry first, then id patterns, then the description text.</summary>
@@ -210,7 +210,7 @@ internal static class GuideTargets
                 return new GuideRule(EMap.Graveyard, TargetKind.CryptExit, TargetKind.Crypt).How(CryptEn, CryptAr);
             if (id.EndsWith("Speedrun", System.StringComparison.OrdinalIgnoreCase)
                 || id.EndsWith("FinalBoss", System.StringComparison.OrdinalIgnoreCase))
-                return new GuideRule(EMap.Bathroom, TargetKind.Boss);
+                return new GuideRule(EMap.NONE, TargetKind.Boss);
             return null;
         }
         // Must stay before the a_graveyard prefix test, which also matches these ids and would
@@ -251,16 +251,16 @@ internal static class GuideTargets
         // must therefore come before the boss test. A text naming both a charge shrine and a boss
         // gets ChargeShrine.
         if (Any("charge shrine", "مزار الشحن"))
-            return new GuideRule(EMap.Bathroom, TargetKind.ChargeShrine);
+            return new GuideRule(EMap.NONE, TargetKind.ChargeShrine);
         // Unlike the id patterns, this crypt rule has no how-to text.
         if (Any("crypt", "السرداب"))
             return new GuideRule(EMap.Graveyard, TargetKind.CryptExit, TargetKind.Crypt);
         if (Any("microwave", "ميكروويف"))
-            return new GuideRule(EMap.Bathroom, TargetKind.Microwave);
+            return new GuideRule(EMap.NONE, TargetKind.Microwave);
         if (Any("miniboss", "mini boss", "زعيم مصغر"))
-            return new GuideRule(EMap.Bathroom, TargetKind.Miniboss);
+            return new GuideRule(EMap.NONE, TargetKind.Miniboss);
         if (Any("boss", "زعيم"))
-            return new GuideRule(EMap.Bathroom, TargetKind.Boss);
+            return new GuideRule(EMap.NONE, TargetKind.Boss);
         return null;
     }
 

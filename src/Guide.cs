@@ -126,7 +126,7 @@ namespace QuestTracker
             {
                 if (quest.Ach == null || Tracker.IsHidden(quest))
                     continue;
-                if (quest.Status is QuestStatus.Completed or QuestStatus.Unlocked)
+                if (quest.Status is QuestStatus.Complete or QuestStatus.Success)
                     continue;
 
                 // The wrong-map hint is checked before the failed and not-this-stage checks, so

@@ -40,33 +40,4 @@ namespace QuestTracker
             Log.LogInfo($"{Name} {Version} loaded. Hover a quest and press {Cfg.PinKey.Value} to track it, or press {Cfg.PickerKey.Value} to open the quest list.");
         }
     }
-
-    /// <summary>
-    /// Drives the tracker: ticks it a few times per second and draws the overlay
-    /// (plus any update notice) every GUI pass.
-    /// </summary>
-    public class TrackerBehaviour : MonoBehaviour
-    {
-        private float _nextTick;
-
-        public TrackerBehaviour(IntPtr ptr) : base(ptr) { }
-
-        public void Update()
-        {
-            // Unscaled time: keep ticking even while the run is paused.
-            if (Time.unscaledTime < _nextTick) return;
-            // Ticks are at least 0.2 seconds apart, about five times a second, however high the
-            // frame rate.
-            _nextTick = Time.unscaledTime + 0.2f;
-            Tracker.Tick();
-        }
-
-        public void OnGUI()
-        {
-            Hud.Draw();
-            // A failure in the update notice must not stop the rest of the GUI pass. The flag is
-            // true only outside a run.
-            try { Plugin.Updates?.OnGUI(!Tracker.InRun); } catch { }
-        }
-    }
 }

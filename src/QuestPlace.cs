@@ -48,9 +48,9 @@ internal static class QuestPlaces
     // The Arabic names are matched without word boundaries.
     private static readonly (Regex rx, EMap map)[] MapWords =
     {
-        (new Regex(@"\bforest\b|الغابة",    RegexOptions.IgnoreCase | RegexOptions.Compiled), EMap.FOREST),
-        (new Regex(@"\bdesert\b|الصحراء",   RegexOptions.IgnoreCase | RegexOptions.Compiled), EMap.DESERT),
-        (new Regex(@"\bgraveyard\b|المقبرة", RegexOptions.IgnoreCase | RegexOptions.Compiled), EMap.GRAVEYARD),
+        (new Regex(@"\bforest\b|الغابة",    RegexOptions.IgnoreCase | RegexOptions.Compiled), EMap.Forest),
+        (new Regex(@"\bdesert\b|الصحراء",   RegexOptions.IgnoreCase | RegexOptions.Compiled), EMap.Desert),
+        (new Regex(@"\bgraveyard\b|المقبرة", RegexOptions.IgnoreCase | RegexOptions.Compiled), EMap.Graveyard),
     };
 
     /// <summary>
@@ -68,9 +68,9 @@ internal static class QuestPlaces
     /// <summary>The name a map is shown under.</summary>
     public static string MapName(EMap map) => map switch
     {
-        EMap.FOREST    => L.T("Forest",    "الغابة"),
-        EMap.DESERT    => L.T("Desert",    "الصحراء"),
-        EMap.GRAVEYARD => L.T("Graveyard", "المقبرة"),
+        EMap.Forest    => L.T("Forest",    "الغابة"),
+        EMap.Desert    => L.T("Desert",    "الصحراء"),
+        EMap.Graveyard => L.T("Graveyard", "المقبرة"),
         _              => map.ToString(),
     };
 

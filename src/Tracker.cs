@@ -141,7 +141,7 @@ internal static partial class Tracker
         HoveredKind = kind;
     }
 
-    public static void ClearHovered(MyAchievement a)
+    public static void ClearHovered(MyAchievement a = null)
     {
         if (a == null || a.internalName == HoveredId)
         {
@@ -246,7 +246,9 @@ internal static partial class Tracker
                 continue;
             }
 
-            try { Update(q); }
+            // QuestPlaces.For gives null until the enemy table is loaded, so it is asked again on
+            // later ticks.
+            try { q.Place ??= QuestPlaces.For(q); Update(q); }
             catch (Exception ex) { LogOnce("Could not update a tracked quest", ex); }
 
             // This is what decides when a quest stops showing on the HUD.
@@ -591,7 +593,7 @@ internal static partial class Tracker
         if (_characterNames != null)
             return _characterNames;
 
-        var list = new List<(string, ECharacter)>();
+        var list = new List<(string Name, ECharacter Id)>();
         var fromGame = false;
         try
         {

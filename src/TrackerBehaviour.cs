@@ -25,6 +25,7 @@ public class TrackerBehaviour : MonoBehaviour
 
         _nextTick = Time.unscaledTime + 0.2f;
         Tracker.Tick();
+        Guide.Tick();
     }
 
     /// <summary>

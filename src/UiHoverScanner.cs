@@ -24,6 +24,53 @@ internal static class UiHoverScanner
     private static float _lastClickTime;
 
     /// <summary>
+    /// Called for every IMGUI event: finds the quest under the mouse in the game's UI, and tracks a
+    /// clickable one that is clicked twice within DoubleClickSeconds.
+    /// </summary>
+    public static void Scan(Event e)
+    {
+        var system = EventSystem.current;
+        if (system == null)
+        {
+            Clear();
+            return;
+        }
+
+        // Pointer data belongs to one event system, so a new one (after a scene change) gets its own.
+        if (_pointer == null || _pointerOwner != system)
+        {
+            _pointer = new PointerEventData(system);
+            _pointerOwner = system;
+        }
+        _results ??= new Il2CppSystem.Collections.Generic.List<RaycastResult>();
+
+        // IMGUI counts y down from the top of the screen, the UI up from the bottom.
+        _pointer.position = new Vector2(e.mousePosition.x, Screen.height - e.mousePosition.y);
+        _results.Clear();
+        system.RaycastAll(_pointer, _results);
+
+        var taken = false;
+        for (var i = 0; i < _results.Count && !taken; i++)
+            taken = _results[i].gameObject != null && TryHover(_results[i].gameObject);
+        if (!taken)
+            Clear();
+
+        if (e.type != EventType.MouseDown || e.button != 0 || _clickable == null)
+            return;
+        if (_clickable == _lastClick && Time.unscaledTime - _lastClickTime <= DoubleClickSeconds)
+        {
+            // A third click starts a new pair instead of toggling the quest back.
+            _lastClick = null;
+            Tracker.ClickTrack(_clickable);
+        }
+        else
+        {
+            _lastClick = _clickable;
+            _lastClickTime = Time.unscaledTime;
+        }
+    }
+
+    /// <summary>
     /// Checks run in a fixed order and the first match wins, so a tile inside a container reports
     /// as the tile and stays non-clickable.
     /// </summary>

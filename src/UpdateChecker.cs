@@ -52,7 +52,8 @@ internal sealed class UpdateChecker
                 http.DefaultRequestHeaders.UserAgent.ParseAdd(_modName.Replace(" ", "") + "/" + _current);
                 // The query is built by hand as a JSON string; the numeric IDs need no escaping.
                 var body = "{\"query\":\"{ legacyMods(ids: [{gameId: " + MegabonkGameId + ", modId: " + _modId + "}]) { nodes { version } } }\"}";
-                using var res = http.PostAsync(Api, new StringContent(body, Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
+                // QUESTTRACKER_UPDATE_API, when set, points the check at another address.
+                using var res = http.PostAsync(Environment.GetEnvironmentVariable("QUESTTRACKER_UPDATE_API") ?? Api, new StringContent(body, Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
                 using var doc = JsonDocument.Parse(res.Content.ReadAsStringAsync().GetAwaiter().GetResult());
                 var nodes = doc.RootElement.GetProperty("data").GetProperty("legacyMods").GetProperty("nodes");
                 // An empty node list ends the check quietly, without logging or showing anything.
