@@ -26,6 +26,7 @@ public static class World
     public static readonly Dictionary<string, MyAchievement> Quests = new();
     private static MyPlayer _player;
     private static Enemy _boss;
+    private static EventSystem _menuUi, _runUi;
 
     /// <summary>The menu's UI tiles, by their IMGUI rect (pixels from the top left).</summary>
     public static readonly Rect QuestTile = new(100, 100, 300, 60);
@@ -53,8 +54,9 @@ public static class World
         GameManager.Instance = new GameManager();
 
         // The menus: a quest tile, the main menu's quick quest, a locked skin and a locked card.
-        var ui = new GameObject("EventSystem").AddComponent<EventSystem>();
-        EventSystem.current = ui;
+        // A run's scene has an event system of its own, with none of them.
+        var ui = _menuUi = new GameObject("EventSystem").AddComponent<EventSystem>();
+        _runUi = new GameObject("EventSystem").AddComponent<EventSystem>();
         Tile(ui, QuestTile).AddComponent<MyButtonQuest>().achievement = Quests["a_ogre"];
         Tile(ui, QuickQuest).AddComponent<QuickQuestContainer>().currentAchievement = Quests["a_stageRush"];
         var skin = Tile(ui, LockedSkin).AddComponent<SkinContainer>();
@@ -120,6 +122,7 @@ public static class World
         MapController.currentMap = new MapData { eMap = map };
         MapController.stageIndex = 0;
         GameManager.Instance.player = MyPlayer.Instance = _player;
+        EventSystem.current = _runUi;
         _player.character = CharacterMenu.selectedCharacter;
         AchievementTracker.hasTakenDamageThisRun = false;
         ClearBoss();
@@ -154,6 +157,7 @@ public static class World
         GameManager.Instance.player = MyPlayer.Instance = null;
         MapController.runConfig = null;
         MapController.currentMap = null;
+        EventSystem.current = _menuUi;
         Cursor.lockState = CursorLockMode.None;
         Cursor.visible = true;
     }
