@@ -77,7 +77,7 @@ public static class World
         var cam = Camera.main = new GameObject("Main Camera").AddComponent<Camera>();
         cam.transform.position = new Vector3(0f, 12f, -12f);
         cam.transform.forward = new Vector3(0f, -0.7f, 0.7f);
-        At(new GameObject("Boombox").AddComponent<InteractableBoombox>(), 30f, 40f);
+        At(new GameObject("Boombox").AddComponent<InteractableBoombox>(), 15f, 25f);
         At(new GameObject("Boombox").AddComponent<InteractableBoombox>(), -150f, 200f);
         for (var i = 0; i < 3; i++)
             Enemy(EEnemy.Goblin, -20f - 10f * i, 10f, EEnemyFlag.None);

@@ -97,6 +97,8 @@ namespace QuestTracker.Tests
 
         public static bool Shows(string text) => Host.Texts.Any(d => d.Text.Contains(text));
 
+        public static bool Draws(string text) => Host.Texts.Any(d => d.Text == text);
+
         /// <summary>Where the last repaint drew a text; the one nearest to y when several match.</summary>
         public static Rect Find(string text, float nearY = 0f) =>
             Host.Texts.Where(d => d.Text == text).OrderBy(d => Math.Abs(d.Rect.y - nearY)).First().Rect;
