@@ -32,8 +32,6 @@ namespace QuestTracker.Tests
 
         static Game()
         {
-            // Update checks ask this machine, where nothing listens on port 9 unless a test says so.
-            Environment.SetEnvironmentVariable("QUESTTRACKER_UPDATE_API", "http://127.0.0.1:9/");
             IL2CPPChainloader.Instance.Plugins["arabic.megabonk"] = new PluginInfo { Instance = new MegabonkArabic.Plugin() };
             Console.SetOut(Log);
         }
@@ -41,9 +39,13 @@ namespace QuestTracker.Tests
         public static string Root { get; private set; }
         public static string ConfigPath => Path.Combine(Root, "BepInEx", "config", QuestTracker.Plugin.Guid + ".cfg");
 
-        /// <summary>Starts the plug-in; config lines, when given, are in the file before it loads.</summary>
-        public static void Start(string config = null)
+        /// <summary>
+        /// Starts the plug-in; config lines, when given, are in the file before it loads. The update
+        /// check asks this machine, where nothing listens on port 9.
+        /// </summary>
+        public static void Start(string config = null, string updateApi = "http://127.0.0.1:9/")
         {
+            Environment.SetEnvironmentVariable("QUESTTRACKER_UPDATE_API", updateApi);
             if (QuestTracker.Plugin.Cfg != null)
             {
                 if (Picker.Open) Picker.Toggle();
