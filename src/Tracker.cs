@@ -748,6 +748,7 @@ internal static partial class Tracker
         // and the rest of the export goes on.
         foreach (var a in _all.Values.OrderBy(x => (int)x.achievementType).ThenBy(x => x.internalName))
         {
+            var rowStart = sb.Length;
             try
             {
                 sb.Append(a.internalName).Append('\t')
@@ -762,6 +763,8 @@ internal static partial class Tracker
             }
             catch (Exception ex)
             {
+                // What the row got before the error is dropped, so the error row stands alone.
+                sb.Length = rowStart;
                 sb.Append(a.internalName).Append("\terror: ").Append(ex.Message).Append('\n');
             }
         }
