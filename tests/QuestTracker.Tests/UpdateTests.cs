@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Assets.Scripts._Data.MapsAndStages;
 using QuestTracker.Example;
@@ -19,7 +17,7 @@ public class UpdateTests : IDisposable
     /// <summary>Starts the plug-in with the service listing this version for it.</summary>
     private void StartWith(string latest)
     {
-        _service = new VersionService(FreePort(), new Dictionary<(int Game, int Mod), string> { [(7674, 192)] = latest });
+        _service = new VersionService(Program.FreePort(), new Dictionary<(int Game, int Mod), string> { [(7674, 192)] = latest });
         Game.Start(updateApi: _service.Url);
     }
 
@@ -77,20 +75,11 @@ public class UpdateTests : IDisposable
         Host.Frame();
         Assert.False(Game.Shows("is out"));
 
-        _service = new VersionService(FreePort(), new Dictionary<(int Game, int Mod), string> { [(7674, 1)] = "9.0" });
+        _service = new VersionService(Program.FreePort(), new Dictionary<(int Game, int Mod), string> { [(7674, 1)] = "9.0" });
         Game.Start(updateApi: _service.Url);
         Thread.Sleep(1000);
         Host.Frame();
         Assert.False(Game.Shows("is out"));
         Assert.Equal("", Game.LogText.Replace("[Info] Quest Tracker 1.2.0 loaded. Hover a quest and press T to track it, or press F7 to open the quest list.", "").Trim());
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }
