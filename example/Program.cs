@@ -79,6 +79,7 @@ public static class Program
             case "screen":
                 foreach (var d in Host.Texts)
                     Console.WriteLine($"  {d.Rect.x,6:0} {d.Rect.y,5:0}  {d.Text.Replace("\n", " / ")}");
+                World.Describe();
                 break;
             default: Console.WriteLine($"? unknown command {w[0]}"); break;
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Assets.Scripts._Data.MapsAndStages;
 using Assets.Scripts.Actors.Enemies;
@@ -160,6 +161,15 @@ public static class World
         EventSystem.current = _menuUi;
         Cursor.lockState = CursorLockMode.None;
         Cursor.visible = true;
+    }
+
+    /// <summary>What the game shows beside the plug-in's GUI: the cursor, its input and the minimap's arrows.</summary>
+    public static void Describe()
+    {
+        var playing = ReInput.players.GetPlayer(0).isPlaying && EventSystem.current != null;
+        Console.WriteLine($"  cursor {(Cursor.visible ? "shown" : "hidden")}, {Cursor.lockState}; game input {(playing ? "on" : "blocked")}");
+        foreach (var arrow in _player.minimapCameraScript.arrowDict.Keys)
+            Console.WriteLine($"  minimap arrow to the {arrow.gameObject.name} at {arrow.position.x:0}, {arrow.position.z:0}");
     }
 
     private static void ClearBoss()
