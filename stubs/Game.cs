@@ -6,7 +6,7 @@ using UnityEngine;
 using EEnemy = Actors.Enemies.EEnemy;
 using EMap = Assets.Scripts._Data.MapsAndStages.EMap;
 
-public enum ECharacter { Fox, Calcium, Ninja, Roberto, Ogre }
+public enum ECharacter { Fox, Calcium, Ninja }
 
 public class GameManager
 {

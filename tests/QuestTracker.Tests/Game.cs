@@ -51,6 +51,8 @@ namespace QuestTracker.Tests
                 if (Picker.Open) Picker.Toggle();
                 if (Hud.LayoutMode) Hud.SetLayoutMode(false);
             }
+            if (Directory.Exists(Root))
+                Directory.Delete(Root, true);
             foreach (var o in Resources.FindObjectsOfTypeAll(Il2CppType.Of<UnityEngine.Object>()))
                 UnityEngine.Object.Destroy(o);
             Tracker.ClearHovered();
