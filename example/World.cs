@@ -86,7 +86,8 @@ public static class World
         Menu();
     }
 
-    private static MyAchievement Quest(string id, string name, string requirement, EAchievementType type, int target = 0, int current = 0)
+    /// <summary>A quest of the game's, kept in Quests by its id.</summary>
+    public static MyAchievement Quest(string id, string name, string requirement, EAchievementType type = EAchievementType.General, int target = 0, int current = 0)
     {
         return Quests[id] = new MyAchievement
         {

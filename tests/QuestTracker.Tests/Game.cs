@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Assets.Scripts.Saves___Serialization.Progression.Achievements;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using Il2CppInterop.Runtime;
@@ -77,11 +76,6 @@ namespace QuestTracker.Tests
         {
             Tracker.TogglePin(World.Quests[id]);
             return Tracker.Pinned.Single(p => p.Id == id);
-        }
-
-        public static MyAchievement Quest(string id, string requirement)
-        {
-            return World.Quests[id] = new MyAchievement { internalName = id, displayName = id, unlockRequirement = requirement };
         }
 
         public static string LogText

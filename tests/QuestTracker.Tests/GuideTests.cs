@@ -56,7 +56,7 @@ public class GuideTests
         Game.Start();
         DataManager.Instance.enemyData[Actors.Enemies.EEnemy.SpookySteve] =
             new Assets.Scripts.Actors.Enemies.EnemyData { enemyName = Actors.Enemies.EEnemy.SpookySteve, maps = EMap.Graveyard, minStage = 1 };
-        Game.Quest("a_roberto", "Kill Spooky Steve");
+        World.Quest("a_roberto", "a_roberto", "Kill Spooky Steve");
         Game.Track("a_roberto");
         World.Run(EMap.Graveyard);
         Host.Wait(1f);

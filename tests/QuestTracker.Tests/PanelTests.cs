@@ -23,7 +23,7 @@ public class PanelTests
     public void QuestList_ListsSearchesFiltersAndTracks()
     {
         Game.Start();
-        Game.Quest("a_secret", "Find the secret").hiddenInMenus = true;
+        World.Quest("a_secret", "a_secret", "Find the secret").hiddenInMenus = true;
         Host.Key(KeyCode.F7);
         Assert.True(Picker.Open);
         Assert.True(Game.Shows("Goblin Slayer") && Game.Draws("Party Time"));

@@ -167,7 +167,7 @@ public class RunTests
     public void Descriptions_GiveTheTimerTheirWordsAsk(string requirement, string anchor, float seconds)
     {
         Game.Start();
-        Game.Quest("a_rule", requirement);
+        World.Quest("a_rule", "a_rule", requirement);
         var q = Game.Track("a_rule");
         Assert.Equal((anchor, seconds), (q.Anchor.ToString(), q.LimitSeconds));
     }
@@ -176,7 +176,7 @@ public class RunTests
     public void MinibossLimit_IsShownAsInformationOnly()
     {
         Game.Start();
-        Game.Quest("a_elite", "Kill an elite in under 20 seconds");
+        World.Quest("a_elite", "a_elite", "Kill an elite in under 20 seconds");
         Game.Track("a_elite");
         World.Run(EMap.Forest);
         Host.Wait(30f);
