@@ -171,6 +171,8 @@ public static class World
         Console.WriteLine($"  cursor {(Cursor.visible ? "shown" : "hidden")}, {Cursor.lockState}; game input {(playing ? "on" : "blocked")}");
         foreach (var arrow in _player.minimapCameraScript.arrowDict.Keys)
             Console.WriteLine($"  minimap arrow to the {arrow.gameObject.name} at {arrow.position.x:0}, {arrow.position.z:0}");
+        foreach (var url in Application.OpenedUrls)
+            Console.WriteLine($"  opened {url}");
     }
 
     private static void ClearBoss()
