@@ -164,7 +164,7 @@ public static class World
         Cursor.visible = true;
     }
 
-    /// <summary>What the game shows beside the plug-in's GUI: the cursor, its input and the minimap's arrows.</summary>
+    /// <summary>What the game shows beside the plug-in's GUI: the cursor, its input, the minimap's arrows and the pages opened.</summary>
     public static void Describe()
     {
         var playing = ReInput.players.GetPlayer(0).isPlaying && EventSystem.current != null;

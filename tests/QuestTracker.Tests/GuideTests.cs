@@ -72,7 +72,6 @@ public class GuideTests
         World.Run(EMap.Forest);
         Host.Wait(1f);
         var arrows = MyPlayer.Instance.minimapCameraScript.arrowDict;
-        System.IO.File.WriteAllText("/tmp/log.txt", Game.LogText);
         Assert.Equal(new[] { Boomboxes()[0].transform }, arrows.Keys.ToArray());
 
         Tracker.TogglePin(World.Quests["a_boombox"]);
