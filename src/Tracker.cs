@@ -408,8 +408,9 @@ internal static partial class Tracker
         if (start < 0f)
             start = Time.time; // no timer set off yet, so nothing has been spent
 
-        // Once the boss is dead, the only clock that matters is how long his fight took.
-        if (_bossDefeated && _bossKillSeconds >= 0f && (q.Anchor == TimerAnchor.Boss || MentionsBoss(q)))
+        // Once the boss is dead, the only clock that matters is how long his fight took, unless a
+        // stage clock already ran out.
+        if (_bossDefeated && _bossKillSeconds >= 0f && (q.Anchor == TimerAnchor.Boss || (MentionsBoss(q) && !q.FailedThisStage)))
         {
             var ok = _bossKillSeconds <= q.LimitSeconds;
             q.TimerText = FormatTime(_bossKillSeconds);

@@ -81,6 +81,23 @@ public class RunTests
     }
 
     [Fact]
+    public void StageTimedBossQuest_StaysFailed_WhenTheBossDiesFastAfterTheStageClockRanOut()
+    {
+        Game.Start();
+        World.Quest("a_slowStage", "Slow Stage", "Kill a boss in under 2 minutes");
+        var q = Game.Track("a_slowStage");
+        World.Run(EMap.Forest);
+        Host.Wait(121f);
+        World.Boss();
+        Host.Wait(2f);
+        World.BossKill();
+        Host.Wait(1f);
+        Assert.Equal(QuestStatus.Failed, q.Status);
+        Assert.False(q.SucceededThisRun);
+        Assert.True(Game.Shows("FAILED: time's up"));
+    }
+
+    [Fact]
     public void NoDamage_WrongCharacter_AndFirstStageOnly_StopAQuest()
     {
         Game.Start();
