@@ -67,6 +67,9 @@ namespace QuestTracker
                 // Resetting the stage makes the hint list rebuild on the first scan after the
                 // guide shows again.
                 _hintStage = -1;
+                // A new run starts again at stage 1, so the seen set of the last run is dropped.
+                if (!Tracker.InRun)
+                    _discoveredStage = -1;
                 return;
             }
             // Unscaled time keeps scanning at two scans a second even while the game is paused or
@@ -114,7 +117,7 @@ namespace QuestTracker
 
             int stage = Tracker.StageIndex;
             // Seen targets are remembered by native pointer, so the set is emptied whenever the
-            // stage index changes.
+            // stage index changes or a run ends.
             if (stage != _discoveredStage)
             {
                 Discovered.Clear();
