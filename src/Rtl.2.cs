@@ -84,14 +84,15 @@ static class Rtl
     static string Reverse(string s)
     {
         var items = new List<string>();
+        var tag = MarkTags(s);
         for (int i = 0; i < s.Length; i++)
         {
             if (s[i] == '<')
             {
                 int end = s.IndexOf('>', i + 1);
-                // A '<' with no '>' within 80 characters is treated as a plain character, so a
+                // A '<' that MarkTags does not take for a tag is treated as a plain character, so a
                 // stray '<' cannot swallow the rest of the line.
-                if (end > i && end - i < 80)
+                if (tag[i])
                 {
                     items.Add(s.Substring(i, end - i + 1));
                     i = end;

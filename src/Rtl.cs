@@ -98,13 +98,14 @@ internal static class Rtl
     private static string Reverse(string s)
     {
         var units = new List<string>();
+        var tag = MarkTags(s);
         for (var i = 0; i < s.Length; i++)
         {
             if (s[i] == '<')
             {
                 var close = s.IndexOf('>', i + 1);
-                // A '<' without a '>' within 80 characters is reversed as an ordinary character.
-                if (close > i && close - i < 80)
+                // A '<' that MarkTags does not take for a tag is reversed as an ordinary character.
+                if (tag[i])
                 {
                     units.Add(s.Substring(i, close - i + 1));
                     i = close;
