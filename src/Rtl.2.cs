@@ -278,16 +278,19 @@ static class Rtl
     static bool IsRunChar(char[] chars, int i)
     {
         char c = chars[i];
-        if (IsLtrStrong(c)) return true;
+        if (IsLtrStrong(c) || IsDigit(c)) return true;
         // % + - only group with numbers ("+5%"); next to Arabic words they're punctuation
         if (!IsNumberAffix(c)) return false;
-        // Only ASCII digits count here, so "+٥" is not grouped with its number.
-        bool hasDigitBefore = i > 0 && chars[i - 1] >= '0' && chars[i - 1] <= '9';
-        bool hasDigitAfter = i + 1 < chars.Length && chars[i + 1] >= '0' && chars[i + 1] <= '9';
+        bool hasDigitBefore = i > 0 && IsDigit(chars[i - 1]);
+        bool hasDigitAfter = i + 1 < chars.Length && IsDigit(chars[i + 1]);
         return hasDigitBefore || hasDigitAfter;
     }
 
-    static bool IsRtl(char c) => (c >= 0x0600 && c <= 0x06FF) || (c >= 0xFE70 && c <= 0xFEFF);
+    // Arabic-Indic digits with their percent and separator signs (0x0660-0x066C, 0x06F0-0x06F9)
+    // are numbers, laid out left to right.
+    static bool IsRtl(char c) =>
+        (c >= 0x0600 && c < 0x0660) || (c > 0x066C && c < 0x06F0) || (c > 0x06F9 && c <= 0x06FF) || (c >= 0xFE70 && c <= 0xFEFF);
+    static bool IsDigit(char c) => (c >= '0' && c <= '9') || (c >= 0x0660 && c <= 0x0669) || (c >= 0x06F0 && c <= 0x06F9);
     static bool IsLtrStrong(char c) =>
         (c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= 0x00C0 && c <= 0x024F);
 

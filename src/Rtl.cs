@@ -312,17 +312,24 @@ internal static class Rtl
     private static bool IsRunChar(char[] chars, int i)
     {
         var c = chars[i];
-        if (IsLtrStrong(c)) return true;
+        if (IsLtrStrong(c) || IsDigit(c)) return true;
         if (!IsNumberAffix(c)) return false;
 
-        var anchored = (i > 0 && chars[i - 1] is >= '0' and <= '9') ||
-                       (i + 1 < chars.Length && chars[i + 1] is >= '0' and <= '9');
+        var anchored = (i > 0 && IsDigit(chars[i - 1])) ||
+                       (i + 1 < chars.Length && IsDigit(chars[i + 1]));
 
         return anchored;
     }
 
-    /// <summary>Right-to-left code points, taken from the script blocks themselves.</summary>
-    private static bool IsRtl(char c) => (c >= '\u0600' && c <= '\u06ff') || c is >= '\ufe70' and <= '\ufeff';
+    /// <summary>
+    /// Right-to-left code points, taken from the script blocks themselves. Arabic-Indic digits and
+    /// their percent and separator signs (U+0660 to U+066C, U+06F0 to U+06F9) are left to right.
+    /// </summary>
+    private static bool IsRtl(char c) =>
+        c is >= '\u0600' and < '\u0660' or > '\u066c' and < '\u06f0' or > '\u06f9' and <= '\u06ff' or >= '\ufe70' and <= '\ufeff';
+
+    /// <summary>Western and Arabic-Indic digits.</summary>
+    private static bool IsDigit(char c) => c is >= '0' and <= '9' or >= '\u0660' and <= '\u0669' or >= '\u06f0' and <= '\u06f9';
 
     /// <summary>ASCII and the Western extended blocks, which are all left-to-right strong.</summary>
     private static bool IsLtrStrong(char c) =>

@@ -52,6 +52,7 @@ public class LanguageTests
     {
         var style = new GUIStyle();
         Assert.StartsWith("HP 50% ", Rtl.Visual("بب HP 50%", style, 0f));
+        Assert.StartsWith("١٢٣ ", Rtl.Visual("بب ١٢٣", style, 0f));
         var bracketed = Rtl.Visual("(بب)", style, 0f);
         Assert.Equal("(\uFE90\uFE91)", bracketed);
         Assert.Equal("plain text", Rtl.Visual("plain text", style, 0f));
