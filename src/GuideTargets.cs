@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Actors.Enemies;
 using Assets.Scripts._Data.MapsAndStages;
 
@@ -41,11 +43,11 @@ internal static class GuideTargets
     const string CryptAr = "في المقبرة، ادخل السرداب الأول واصل إلى مخرجه قبل انتهاء الوقت.";
 
     /// <summary>Exact entries. Keys are quest ids; matched case-insensitively.</summary>
-    static readonly System.Collections.Generic.Dictionary<string, GuideRule> ById =
-        new(System.StringComparer.OrdinalIgnoreCase)
+    static readonly Dictionary<string, GuideRule> ById =
+        new(StringComparer.OrdinalIgnoreCase)
     {
         // ---- Forest ----
-        ["a_boombox"] = new GuideRule(EMap.Forest, default(TargetKind))
+        ["a_boombox"] = new GuideRule(EMap.Forest, TargetKind.Boombox)
             .How("Find the 3 boomboxes hidden around the Forest and turn each one on.",
                 "ابحث عن مكبرات الصوت الثلاثة المخفية في الغابة وشغّل كل واحد منها."),
         ["a_monke"] = new GuideRule(EMap.Forest, TargetKind.MonkeCage)
@@ -203,25 +205,25 @@ internal static class GuideTargets
         string id = q.Id;
         // Checked before the map prefixes and ends with its own return null, so a skin id matching
         // no suffix never falls through to the description text.
-        if (id.StartsWith("a_skin_", System.StringComparison.OrdinalIgnoreCase))
+        if (id.StartsWith("a_skin_", StringComparison.OrdinalIgnoreCase))
         {
             // The suffix test ignores case, so "...crypt" and "...CRYPT" also match.
-            if (id.EndsWith("Crypt", System.StringComparison.OrdinalIgnoreCase))
+            if (id.EndsWith("Crypt", StringComparison.OrdinalIgnoreCase))
                 return new GuideRule(EMap.Graveyard, TargetKind.CryptExit, TargetKind.Crypt).How(CryptEn, CryptAr);
-            if (id.EndsWith("Speedrun", System.StringComparison.OrdinalIgnoreCase)
-                || id.EndsWith("FinalBoss", System.StringComparison.OrdinalIgnoreCase))
+            if (id.EndsWith("Speedrun", StringComparison.OrdinalIgnoreCase)
+                || id.EndsWith("FinalBoss", StringComparison.OrdinalIgnoreCase))
                 return new GuideRule(EMap.NONE, TargetKind.Boss);
             return null;
         }
         // Must stay before the a_graveyard prefix test, which also matches these ids and would
         // return a plain boss rule.
-        if (id.StartsWith("a_graveyard1_crypt", System.StringComparison.OrdinalIgnoreCase))
+        if (id.StartsWith("a_graveyard1_crypt", StringComparison.OrdinalIgnoreCase))
             return new GuideRule(EMap.Graveyard, TargetKind.CryptExit, TargetKind.Crypt).How(CryptEn, CryptAr);
-        if (id.StartsWith("a_forest", System.StringComparison.OrdinalIgnoreCase))
+        if (id.StartsWith("a_forest", StringComparison.OrdinalIgnoreCase))
             return new GuideRule(EMap.Forest, TargetKind.Boss);
-        if (id.StartsWith("a_desert", System.StringComparison.OrdinalIgnoreCase))
+        if (id.StartsWith("a_desert", StringComparison.OrdinalIgnoreCase))
             return new GuideRule(EMap.Desert, TargetKind.Boss);
-        if (id.StartsWith("a_graveyard", System.StringComparison.OrdinalIgnoreCase))
+        if (id.StartsWith("a_graveyard", StringComparison.OrdinalIgnoreCase))
             return new GuideRule(EMap.Graveyard, TargetKind.Boss);
 
         // Only reached when the id matches no exact key and no prefix; a null description gives

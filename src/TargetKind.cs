@@ -1,8 +1,7 @@
 namespace QuestTracker;
 
 /// <summary>
-/// What the guide looks for on the map for a quest. Boombox comes first: the boombox quest's
-/// rule is written with default(TargetKind).
+/// What the guide looks for on the map for a quest.
 /// </summary>
 internal enum TargetKind
 {
