@@ -30,19 +30,19 @@ namespace QuestTracker
         private static int _hintStage = -1;
         private static string _mapHint;
         private static float _mapHintUntil;
-        private static readonly System.Collections.Generic.HashSet<nint> OurMinimapArrows = new System.Collections.Generic.HashSet<nint>();
+        private static readonly HashSet<nint> OurMinimapArrows = new HashSet<nint>();
         // The transform behind each of our arrows, stored right after we add it, rather than do
         // the throw-prone 'is Transform' cast of an Il2Cpp dictionary key
         private static readonly Dictionary<nint, Transform> MinimapTransforms = new Dictionary<nint, Transform>();
 
         // Things we have seen on this stage.
         // They stay found when something solid comes between them and us.
-        private static readonly System.Collections.Generic.HashSet<nint> Discovered = new System.Collections.Generic.HashSet<nint>();
+        private static readonly HashSet<nint> Discovered = new HashSet<nint>();
         private static int _discoveredStage = -1;
 
         // The bounds of each crypt's pieces, and which crypt they belong to.
         // A target outside the player's crypt is out of reach.
-        private static readonly List<ValueTuple<Bounds, int>> Areas = new List<ValueTuple<Bounds, int>>();
+        private static readonly List<(Bounds, int)> Areas = new List<(Bounds, int)>();
         private static readonly HashSet<nint> AreaSources = new HashSet<nint>();
         private static int _playerArea = -1;
 
@@ -302,7 +302,7 @@ namespace QuestTracker
         private static void RefreshAreas()
         {
             var controllers = UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<RsgController>());
-            var found = new System.Collections.Generic.HashSet<nint>();
+            var found = new HashSet<nint>();
             foreach (UnityEngine.Object o in controllers)
                 found.Add(o.Pointer);
             // The boxes are rebuilt only when the set of crypt controllers changes. An empty list
@@ -375,7 +375,7 @@ namespace QuestTracker
         {
             // Expand grows the total size, so each side moves out by 2 units.
             b.Expand(4f);
-            Areas.Add(new ValueTuple<Bounds, int>(b, area));
+            Areas.Add((b, area));
         }
 
         private static int AreaOf(Vector3 p)
@@ -890,7 +890,7 @@ namespace QuestTracker
             float width = Screen.width / s;
             GUIStyle style = Hud.HintStyle;
             float y = 130f;
-            foreach (string line in _mapHint.Split('\n', StringSplitOptions.None))
+            foreach (string line in _mapHint.Split('\n'))
             {
                 Vector2 size = Hud.Measure(line, style);
                 Rect rect = new Rect((width - size.x) / 2f, y, size.x, size.y);
