@@ -63,7 +63,7 @@ internal static class Hud
 
     // ------------------------------------------------------------------ public entry --
 
-    /// <summary>Called every IMGUI frame from <see cref="Watcher"/>.</summary>
+    /// <summary>Called every IMGUI frame from <see cref="TrackerBehaviour"/>.</summary>
     public static void Draw()
     {
         try

@@ -45,8 +45,8 @@ internal static class L
                     _looked = true;
                     if (IL2CPPChainloader.Instance.Plugins.TryGetValue("arabic.megabonk", out PluginInfo info))
                     {
-                        var init = info.Instance?.GetType().Assembly.GetType("MegabonkArabic.Plugin");
-                        _arabicMode = init?.GetProperty("ArabicOn", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                        var pluginType = info.Instance?.GetType().Assembly.GetType("MegabonkArabic.Plugin");
+                        _arabicMode = pluginType?.GetProperty("ArabicOn", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
 
                         // A version of the mod without the flag is taken as
                         // always on.

@@ -290,8 +290,8 @@ namespace QuestTracker
             // otherwise be 40 pixels.
             float thumbH = Mathf.Max(30f, bar.height * visible / total);
             // The divisor is kept at 1 or more so the thumb position never divides by zero.
-            float favourite = Mathf.Max(1, total - visible);
-            float thumbY = bar.y + (bar.height - thumbH) * (_scrollRow / favourite);
+            float scrollRange = Mathf.Max(1, total - visible);
+            float thumbY = bar.y + (bar.height - thumbH) * (_scrollRow / scrollRange);
             Hud.Fill(new Rect(bar.x, thumbY, bar.width, thumbH),
                 _draggingScrollbar ? Hud.GoldColor : new Color(1f, 1f, 1f, 0.45f));
         }

@@ -179,8 +179,8 @@ internal static class Rtl
         // The lam-alef ligature turns two characters into one, so tags are marked again on the
         // joined text because the first marks no longer line up.
         var tag   = MarkTags(s);
-        var union = JoinLetters(s, tag);
-        return FixDirection(union, MarkTags(union));
+        var joined = JoinLetters(s, tag);
+        return FixDirection(joined, MarkTags(joined));
     }
 
     // Picks each letter's positional form from its neighbours, looking past
