@@ -328,9 +328,9 @@ internal static class Hud
     private static void ResetLayout()
     {
         var c = Plugin.Cfg;
-        c.PosX.Value = 0.012f;
-        c.PosY.Value = 0.36f;
-        c.Scale.Value = 1f;
+        c.PosX.Value = Settings.DefaultPosX;
+        c.PosY.Value = Settings.DefaultPosY;
+        c.Scale.Value = Settings.DefaultScale;
         Toast(L.T("Tracker reset to default", "تمت إعادة المتتبع للوضع الافتراضي"));
     }
 

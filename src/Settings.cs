@@ -76,7 +76,7 @@ internal class Settings
         PosY = cfg.Bind("Panel", "PositionY", DefaultPosY,
             new ConfigDescription("Top edge of the panel, as a share of screen height (0 = top, 1 = bottom).", new AcceptableValueRange<float>(0f, 1f)));
         // BepInEx clamps out-of-range values read from the file into 0.5 to 2.5.
-        Scale = cfg.Bind("Panel", "Size", 1f,
+        Scale = cfg.Bind("Panel", "Size", DefaultScale,
             new ConfigDescription("Size of the panel (1 = default). It also scales with your screen resolution.",
                 new AcceptableValueRange<float>(0.5f, 2.5f)));
         Opacity = cfg.Bind("Panel", "BackgroundOpacity", 0.8f,
