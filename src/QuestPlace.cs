@@ -1,5 +1,4 @@
 using Assets.Scripts._Data.MapsAndStages;
-using Actors.Enemies;
 using Assets.Scripts.Managers;
 using System;
 using System.Collections.Generic;
@@ -108,7 +107,7 @@ internal static class QuestPlaces
             p.Map = guide.Map;
 
         // Only the first kind counts, so Kinds must not be empty.
-        var enemy = guide != null ? GuideTargets.EnemyFor(guide.Kinds[0]) : (EEnemy?)null;
+        var enemy = guide != null ? GuideTargets.EnemyFor(guide.Kinds[0]) : null;
         if (enemy is { } e)
         {
             var data = DataManager.Instance;

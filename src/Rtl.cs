@@ -315,10 +315,8 @@ internal static class Rtl
         if (IsLtrStrong(c) || IsDigit(c)) return true;
         if (!IsNumberAffix(c)) return false;
 
-        var anchored = (i > 0 && IsDigit(chars[i - 1])) ||
-                       (i + 1 < chars.Length && IsDigit(chars[i + 1]));
-
-        return anchored;
+        return (i > 0 && IsDigit(chars[i - 1])) ||
+               (i + 1 < chars.Length && IsDigit(chars[i + 1]));
     }
 
     /// <summary>

@@ -747,7 +747,7 @@ internal static partial class Tracker
         var sb = new StringBuilder("internalName\ttype\tdifficulty\tname\trequirement\ttargetValue\ttargetValueFloat\tcurrent\tcompleted\n");
         // If one quest fails to read, it still gets a row holding its id and the error message,
         // and the rest of the export goes on.
-        foreach (var a in _all.Values.OrderBy(x => (int)x.achievementType).ThenBy(x => x.internalName))
+        foreach (var a in _all.Values.OrderBy(x => x.achievementType).ThenBy(x => x.internalName))
         {
             var rowStart = sb.Length;
             try
