@@ -9,7 +9,7 @@ using Xunit;
 
 namespace QuestTracker.Tests;
 
-/// <summary>Jobs 11 and 12: the guide's arrows, hints and minimap arrows in a run.</summary>
+/// <summary>The guide's arrows, hints and minimap arrows in a run.</summary>
 public class GuideTests
 {
     private static InteractableBoombox[] Boomboxes() =>

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace QuestTracker.Tests;
 
-/// <summary>Jobs 2 and 3: hover a quest in the game's menus, track it with the pin key or a double click.</summary>
+/// <summary>Hover a quest in the game's menus, track it with the pin key or a double click.</summary>
 public class HoverTests
 {
     private static void DoubleClick(Rect r)

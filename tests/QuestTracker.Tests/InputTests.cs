@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QuestTracker.Tests;
 
-/// <summary>Job 15: the game gets no input while the quest list or layout mode is open.</summary>
+/// <summary>The game gets no input while the quest list or layout mode is open.</summary>
 public class InputTests
 {
     [Fact]

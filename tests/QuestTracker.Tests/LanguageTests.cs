@@ -5,7 +5,7 @@ using Xunit;
 
 namespace QuestTracker.Tests;
 
-/// <summary>Job 14: the tracker's own labels in Arabic, shaped for IMGUI.</summary>
+/// <summary>The tracker's own labels in Arabic, shaped for IMGUI.</summary>
 public class LanguageTests
 {
     // "متبقي 380" (380 left) after "120 / 500", joined and laid out right to left.

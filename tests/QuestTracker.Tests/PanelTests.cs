@@ -9,7 +9,7 @@ using Xunit;
 
 namespace QuestTracker.Tests;
 
-/// <summary>Jobs 4 to 8: the quest list, the panel, and the F6, F8 and F9 keys.</summary>
+/// <summary>The quest list, the panel, and the F6, F8 and F9 keys.</summary>
 public class PanelTests
 {
     private class BrokenQuest : MyAchievement

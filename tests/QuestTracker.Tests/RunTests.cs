@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QuestTracker.Tests;
 
-/// <summary>Job 10: what a tracked quest shows as a run goes.</summary>
+/// <summary>What a tracked quest shows as a run goes.</summary>
 public class RunTests
 {
     [Fact]

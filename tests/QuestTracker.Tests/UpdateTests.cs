@@ -9,7 +9,7 @@ using Xunit;
 
 namespace QuestTracker.Tests;
 
-/// <summary>Job 13: the update notice, against the version service's stand-in on this machine.</summary>
+/// <summary>The update notice, against the version service's stand-in on this machine.</summary>
 public class UpdateTests : IDisposable
 {
     private VersionService _service;
