@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using BepInEx.Logging;
 using Rewired;
-using UnityEngine;
 using UnityEngine.EventSystems;
 
 namespace QuestTracker

@@ -1,11 +1,3 @@
-using Assets.Scripts.Inventory__Items__Pickups.Items;
-using Assets.Scripts.Inventory__Items__Pickups.Stats;
-using Assets.Scripts.Inventory__Items__Pickups.Weapons;
-using Assets.Scripts.Menu.Shop;
-using Assets.Scripts.Saves;
-using Assets.Scripts.Saves___Serialization.Progression.Achievements;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-
 namespace QuestTracker;
 
 /// <summary>

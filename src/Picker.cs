@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using Assets.Scripts.Saves___Serialization.Progression.Achievements;
 using UnityEngine;
 using Event = UnityEngine.Event;
-using GUIStyle = UnityEngine.GUIStyle;
 
 namespace QuestTracker
 {

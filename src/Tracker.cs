@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using Assets.Scripts.Saves___Serialization.Progression.Achievements;
 using UnityEngine;

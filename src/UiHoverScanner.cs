@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Assets.Scripts.Inventory__Items__Pickups.Weapons;
 using Assets.Scripts.Saves___Serialization.Progression.Achievements;
 using UnityEngine;
